@@ -46,13 +46,20 @@ static partial class Program {
     [STAThread]
     static void Main(string[] args) {
         Application.EnableVisualStyles();
-        // This entry point only uninstalls; any exception ends up in the log and in an error box.
+        // Uninstalls on an uninstall request, else installs as needed and launches; any exception
+        // ends up in the log and in an error box.
+        bool uninstall = IsUninstallRequest(args);
         try {
-            Log("=== uninstall(standalone) " + Application.ExecutablePath);
-            Uninstall();
+            if (uninstall) {
+                Log("=== uninstall(standalone) " + Application.ExecutablePath);
+                Uninstall();
+            } else {
+                Log("=== run " + Application.ExecutablePath);
+                Run();
+            }
         } catch (Exception e) {
             Log("EXCEPTION: " + e);
-            MessageBox.Show("卸载失败：\r\n\r\n" + e.Message,
+            MessageBox.Show((uninstall ? "卸载失败" : "安装或启动失败") + "：\r\n\r\n" + e.Message,
                 TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
