@@ -59,9 +59,12 @@ public class JobTests : IDisposable {
         Assert.StartsWith(game + "\t", run);
         Assert.Contains(";PF:UGPAPP=", run);
 
-        // A reinstall would empty chars.dat again.
+        // Run again from outside the game folder, found through the registry's CNDir; a
+        // reinstall would empty chars.dat again.
         File.WriteAllText(G("chars.dat"), "kept");
-        Assert.Equal(0, Wait(Mono(G("Program.exe"), "")));
+        string other = Directory.CreateDirectory(Path.Combine(root, "other")).FullName;
+        File.Copy(G("Program.exe"), Path.Combine(other, "Program.exe"));
+        Assert.Equal(0, Wait(Mono(Path.Combine(other, "Program.exe"), "")));
         Assert.Equal("kept", File.ReadAllText(G("chars.dat")));
         Assert.Equal(2, EngineRuns(2).Length);
     }

@@ -66,6 +66,17 @@ public class RuleTests : IDisposable {
     }
 
     [Fact]
+    public void RioRestoreLeavesOtherLengthsAlone() {
+        RioMap.File om = RioMap.Files[1];
+        string path = Path.Combine(dir, om.Name);
+        using (FileStream fs = File.Create(path)) fs.SetLength(om.OrigLen + 1);
+        object[] args = { dir, 0, 0 };
+        Call("RioRestore", args);
+        Assert.Equal(om.OrigLen + 1, new FileInfo(path).Length);
+        Assert.Equal(new object[] { 0, 0 }, new[] { args[1], args[2] });
+    }
+
+    [Fact]
     public void NeedInstallUntilEveryPartIsCurrent() {
         Func<bool> need = () => (bool)Call("NeedInstall", dir);
         Assert.True(need());
