@@ -1,4 +1,3 @@
-extern alias stub;
 using System;
 using System.Diagnostics;
 using System.IO;
