@@ -223,7 +223,10 @@ static partial class Program {
 
         ui.Set(88, "正在替换界面图片…");
         // Runs after extraction. A payload without RIO_ENTRY yields "无数据" and leaves the rio files
-        // untouched.
+        // untouched. Otherwise rio files that carry a patch are restored first, so the new one
+        // applies to the original.
+        int restored = 0, unrestored = 0;
+        if (rioPatch != null) RioRestore(game, ref restored, ref unrestored);
         string rioNote = RioInstall(game, rioPatch);
         Log("rio patch: " + rioNote);
 
@@ -430,6 +433,7 @@ static partial class Program {
     /// <summary>启动前收尾：清残留文件、按需种下游戏档案、按需设 DPI</summary>
     static void Prepare(string game) {
         MoveInstallerLeftovers(game);
+        SeedRegistry(game);
         EngineFix(game);
 
         if (REG_KEY.Length > 0)
@@ -474,8 +478,7 @@ static partial class Program {
 
     /// <summary>把引擎的注册表档案复制到另一组键名下，并写入 Installation 路径</summary>
     static void EngineFix(string game) {
-        // Copies APP_KEY as it stands now. Prepare runs before Launch seeds it, so on a first run
-        // the source may be absent and nothing is copied.
+        // Copies APP_KEY as it stands now; Prepare seeds it just before.
         MirrorKey(APP_KEY, @"Software\relic UGP Applications\age\傾乕僕儏儅僯傾僢僋僗");
         MirrorKey(@"Software\relic UGP Applications\age\マリーのおかたづけ", @"Software\relic UGP Applications\age\儅儕乕偺偍偐偨偯偗");
 
@@ -514,8 +517,6 @@ static partial class Program {
     /// 启动游戏引擎（rugp.exe + 应用参数）；缺引擎时回退 maniax.exe。
     /// </summary>
     static void Launch(string game) {
-        // Seeding happens on every launch, before the engine file is checked.
-        SeedRegistry(game);
         string engine = Path.Combine(game, ENGINE_EXE);
         string arg = ENGINE_ARG;
         // The fallback starts maniax.exe without the engine argument.
@@ -573,7 +574,9 @@ static partial class Program {
                 Str(app, "rvmmPeculiarToTheApp", "strLowSpecFont", "");
                 // UI settings are seeded only when the subkey is absent, so choices made in the
                 // game survive relaunches.
-                if (app.OpenSubKey("rvmmUISettings") == null) {
+                bool seeded;
+                using (RegistryKey ui = app.OpenSubKey("rvmmUISettings")) seeded = (ui != null);
+                if (!seeded) {
                     Str(app, "rvmmUISettings", "strMainFont", "ＭＳ Ｐゴシック%#20%$-B%$-A");
                     Dword(app, "rvmmUISettings", "dwMainFontStyle", 5);
                     Dword(app, "rvmmUISettings", "bFullScreen", 0);
@@ -603,7 +606,8 @@ static partial class Program {
         using (RegistryKey k = app.CreateSubKey(sub)) k.SetValue(name, val, RegistryValueKind.DWord);
     }
     static void SeedInmm() {
-        if (Registry.CurrentUser.OpenSubKey(@"Software\irori\_inmm.dll") != null) return;  // 已有用户设定，绝不覆盖
+        using (RegistryKey old = Registry.CurrentUser.OpenSubKey(@"Software\irori\_inmm.dll"))
+            if (old != null) return;  // 已有用户设定，绝不覆盖
         using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\irori\_inmm.dll")) {
             k.SetValue("Version", 568, RegistryValueKind.DWord);
             k.SetValue("_inmmserv", ".\\_inmmserv.exe", RegistryValueKind.String);

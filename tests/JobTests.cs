@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using Xunit;
 
 // The two jobs as a user runs them: the built Program.exe in a stand-in game folder from stubs/,
@@ -66,6 +67,21 @@ public class JobTests : IDisposable {
         Assert.Equal(0, Wait(Mono(Path.Combine(other, "Program.exe"), "")));
         Assert.Equal("kept", File.ReadAllText(G("chars.dat")));
         Assert.Equal(2, EngineRuns(2).Length);
+
+        // A new patch version replaces the images that rio files carry from the earlier one.
+        string values = Path.Combine(key, "values.xml");
+        File.WriteAllText(values, File.ReadAllText(values).Replace("cn-3.3", "cn-3.2"));
+        RioMap.File rio = RioMap.Files[0];
+        byte[] image = new byte[9], after = new byte[9];
+        using (FileStream fs = File.Open(G(rio.Name), FileMode.Open)) {
+            fs.Position = rio.OrigLen; fs.Read(image, 0, 9);
+            fs.Position = rio.OrigLen; fs.Write(Encoding.ASCII.GetBytes("old image"), 0, 9);
+        }
+        Assert.Equal(0, Wait(Mono(G("Program.exe"), "")));
+        using (FileStream fs = File.OpenRead(G(rio.Name))) { fs.Position = rio.OrigLen; fs.Read(after, 0, 9); }
+        Assert.Equal(image, after);
+        Assert.Equal(rio.PatchedLen, new FileInfo(G(rio.Name)).Length);
+        Assert.Equal(3, EngineRuns(3).Length);
     }
 
     [Fact]
