@@ -18,7 +18,7 @@ using Microsoft.Win32;
 /// </summary>
 static partial class Program {
     const string GAME_EXE = "maniax.exe";
-    const string CN_EXE = "ayucn.dll";
+    const string CN_DLL = "ayucn.dll";
     /// <summary>
     /// Written as both CNVer and RioVer, so changing it makes NeedInstall report every existing
     /// install as outdated.
@@ -132,12 +132,12 @@ static partial class Program {
     /// <summary>缺任一核心文件 / 大小或版本不符 → 重装（幂等修补）。</summary>
     static bool NeedInstall(string game) {
         // Cheap existence checks come first; HasAsciiRef below reads all of rvmm.dll.
-        if (!File.Exists(Path.Combine(game, CN_EXE))) return true;
+        if (!File.Exists(Path.Combine(game, CN_DLL))) return true;
         if (!File.Exists(Path.Combine(game, "chars.dat"))) return true;
         string dg = Path.Combine(game, DATA_GLOB);
         if (!File.Exists(dg)) return true;                       // 至少第一份在
         try { if (new FileInfo(dg).Length != PAIRS_SIZE) return true; } catch { return true; }
-        if (!HasAsciiRef(Path.Combine(game, "rvmm.dll"), CN_EXE)) return true;   // 引擎字段指向 ayucn.dll
+        if (!HasAsciiRef(Path.Combine(game, "rvmm.dll"), CN_DLL)) return true;   // 引擎字段指向 ayucn.dll
         // Both stored versions must equal CN_VER; a missing key or any registry error also forces
         // a reinstall.
         if (REG_KEY.Length > 0) try {
