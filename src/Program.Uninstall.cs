@@ -75,7 +75,7 @@ static partial class Program {
         }
         // Files that are already gone count as neither success nor failure.
         foreach (string f in new string[] {
-                CN_DLL, DATA_GLOB, "chars.dat", "ayucn.log", "ayucn_tick.txt",
+                CN_DLL, DATA_FILE, "chars.dat", "ayucn.log", "ayucn_tick.txt",
                 "SourceHanSansSC-Regular.otf", "SourceHanSansSC-LICENSE.txt",
                 "quietmsg.dll", "cnpatch.log", "tick.txt" }) {
             int rr = Remove(game, f);

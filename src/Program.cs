@@ -33,7 +33,7 @@ static partial class Program {
     const string FONT_REG = "";
 
     const string TITLE = "アージュマニアックス 翻译版";
-    const string DATA_GLOB = "pairs.dat";                     // 译文数据文件，相对游戏目录
+    const string DATA_FILE = "pairs.dat";                     // 译文数据文件，相对游戏目录
     const int  DATA_COUNT = 1;
     const long PROXY_SIZE = 281088L;                  // 上一代载入器 _inmm.dll 的大小
     /// <summary>
@@ -134,7 +134,7 @@ static partial class Program {
         // Cheap existence checks come first; HasAsciiRef below reads all of rvmm.dll.
         if (!File.Exists(Path.Combine(game, CN_DLL))) return true;
         if (!File.Exists(Path.Combine(game, "chars.dat"))) return true;
-        string dg = Path.Combine(game, DATA_GLOB);
+        string dg = Path.Combine(game, DATA_FILE);
         if (!File.Exists(dg)) return true;                       // 至少第一份在
         try { if (new FileInfo(dg).Length != PAIRS_SIZE) return true; } catch { return true; }
         if (!HasAsciiRef(Path.Combine(game, "rvmm.dll"), CN_DLL)) return true;   // 引擎字段指向 ayucn.dll
@@ -150,13 +150,13 @@ static partial class Program {
         return false;
     }
 
-    /// <summary>数据目录名：补丁包数据带子目录时（如 data_pak）它就是 DATA_GLOB 第一段；根目录数据则为空。</summary>
+    /// <summary>数据目录名：补丁包数据带子目录时（如 data_pak）它就是 DATA_FILE 第一段；根目录数据则为空。</summary>
     static string DataDir() {
         // For example, "data_pak\\pairs.dat" gives "data_pak", and "pairs.dat" gives "". A leading
         // backslash (index 0) also gives "".
-        if (DATA_GLOB.Length == 0) return "";
-        int i = DATA_GLOB.IndexOf('\\');
-        return i > 0 ? DATA_GLOB.Substring(0, i) : "";
+        if (DATA_FILE.Length == 0) return "";
+        int i = DATA_FILE.IndexOf('\\');
+        return i > 0 ? DATA_FILE.Substring(0, i) : "";
     }
 
     static string FontPath() {
