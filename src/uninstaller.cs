@@ -65,7 +65,7 @@ static class RioMap {
     /// </summary>
     public sealed class Rec {
         public int OffsetPos, SizePos, OldOffset, OldSize;
-        public Rec(int a, int b, int c, int d) { OffsetPos = a; SizePos = b; OldOffset = c; OldSize = d; }
+        public Rec(int offsetPos, int sizePos, int oldOffset, int oldSize) { OffsetPos = offsetPos; SizePos = sizePos; OldOffset = oldOffset; OldSize = oldSize; }
     }
     /// <summary>
     /// OrigLen and PatchedLen are the archive lengths before and after patching. For example,
