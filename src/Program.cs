@@ -102,12 +102,12 @@ static partial class Program {
     /// 安装包里只带补丁文件（embedded payload），游戏目录是玩家自己的那一份。
     /// </summary>
     static string FindGameDir() {
-        string ex = Path.GetDirectoryName(Application.ExecutablePath);
+        string dir = Path.GetDirectoryName(Application.ExecutablePath);
         // Checks the executable's folder and its two nearest parents (i = 0..2), stopping early at
         // a drive root where GetDirectoryName returns null.
-        for (int i = 0; i < 3 && !string.IsNullOrEmpty(ex); i++) {
-            if (IsGameDir(ex)) return ex;
-            ex = Path.GetDirectoryName(ex);
+        for (int i = 0; i < 3 && !string.IsNullOrEmpty(dir); i++) {
+            if (IsGameDir(dir)) return dir;
+            dir = Path.GetDirectoryName(dir);
         }
         string saved = null;
         // A missing key or unreadable value falls through to the folder prompt.
